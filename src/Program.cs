@@ -870,7 +870,7 @@ namespace dcjhelper
                     fs = new FileStream(url, FileMode.Create);
                     fs.Write(e.Result, 0, e.Result.Length);
 
-                    updateFileMD5(url);
+                    updateFileMD5(url.ToLower());
 
                     Console.WriteLine("{0}创建文件成功{1}", myClientSocket.RemoteEndPoint.ToString(), url);
                     Program.OutputDebugLog("创建文件成功" + url);
