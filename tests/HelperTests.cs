@@ -183,6 +183,8 @@ namespace dcjhelper.Tests
             return (key, data.Length == 1 && data[0] == 0xFF ? "<refused>" : Encoding.UTF8.GetString(data));
         }
 
+        public void InitMd5(Cdn cdn) => Send("initmd5," + cdn.Url + "updatelist.dat");
+
         public (string key, string data) GetFile(string path, Cdn cdn)
         {
             Send("getfile," + path + "," + cdn.Url);
@@ -224,13 +226,6 @@ namespace dcjhelper.Tests
             string full = Path.Combine(dir, path);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllText(full, text);
-        }
-
-        static Client InitMd5(Cdn cdn)
-        {
-            var client = new Client();
-            client.Send("initmd5," + cdn.Url + "updatelist.dat");
-            return client;
         }
 
         [Fact]
@@ -287,8 +282,9 @@ namespace dcjhelper.Tests
             byte[] list = Md5List("res/a.txt", "a1");
             cdn.Files["updatelist.dat"] = list;
             using var helper = new Helper(dir => WriteFile(dir, "res/a.txt", "on disk"));
-            using var client = InitMd5(cdn);
-            client.Send("initmd5," + cdn.Url + "updatelist.dat");
+            using var client = new Client();
+            client.InitMd5(cdn);
+            client.InitMd5(cdn);
 
             // The saved list is loaded as the local one: its MD5 agrees with the server's, so the file comes from disk.
             Assert.Equal(("res/a.txt", "on disk"), client.GetFile("res/a.txt", cdn));
@@ -309,7 +305,8 @@ namespace dcjhelper.Tests
                 File.WriteAllBytes(Path.Combine(dir, "updatelist.dat"), Md5List("res/ui/c.txt", "c1"));
                 WriteFile(dir, "res/UI/c.txt", "stale");
             });
-            using var client = InitMd5(cdn);
+            using var client = new Client();
+            client.InitMd5(cdn);
 
             // The helper answers before it saves the file and its MD5: the second request waits for that.
             Assert.Equal(("res/new.txt", "new file"), client.GetFile("res/new.txt", cdn));
@@ -335,7 +332,8 @@ namespace dcjhelper.Tests
                 File.WriteAllBytes(Path.Combine(dir, "updatelist.dat"), Md5List("res/a.txt", "A1"));
                 WriteFile(dir, "res/a.txt", "on disk");
             });
-            using var client = InitMd5(cdn);
+            using var client = new Client();
+            client.InitMd5(cdn);
 
             Assert.Equal(("res/a.txt", "on disk"), client.GetFile("res/a.txt", cdn));
             Assert.Equal(0, cdn.HitsOf("res/a.txt"));
@@ -365,7 +363,8 @@ namespace dcjhelper.Tests
             cdn.Files["updatelist.dat"] = Md5List("res/ui/c.txt", "c2");
             cdn.Files["res/UI/c.txt"] = Encoding.UTF8.GetBytes("fresh");
             using var helper = new Helper(dir => File.WriteAllBytes(Path.Combine(dir, "updatelist.dat"), Md5List("res/ui/c.txt", "c1")));
-            using var client = InitMd5(cdn);
+            using var client = new Client();
+            client.InitMd5(cdn);
             Assert.Equal(("res/UI/c.txt", "fresh"), client.GetFile("res/UI/c.txt", cdn));
 
             string text = helper.PathOf("updatelist.dat.txt");
