@@ -51,6 +51,7 @@ namespace dcjhelper
         /// md5文件是否有修改
         /// </summary>
         public static object localmd5Change = false;
+        public static object localmd5ChangeLock = new object();
         /// <summary>
         /// md5列表服务器地址
         /// </summary>
@@ -60,11 +61,13 @@ namespace dcjhelper
         /// 当前在线数
         /// </summary>
         static object runCount = 0;
+        static object runCountLock = new object();
 
         /// <summary>
         /// md5是否加载完成
         /// </summary>
         static object isMD5Loadde = false;
+        static object md5LoadLock = new object();
 
         static System.Timers.Timer checkExitTime = new System.Timers.Timer(15000);
         
@@ -126,7 +129,7 @@ namespace dcjhelper
 
         public static void checkExitTime_Elapsed(object source, ElapsedEventArgs e)
         {
-            lock (runCount)
+            lock (runCountLock)
             {
                 if ((int)runCount <= 0)
                 {
@@ -146,7 +149,7 @@ namespace dcjhelper
                 if (process.Id != currentProcess.Id)
                 {
                     if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") ==
-                           currentProcess.MainModule.FileName)
+                           process.MainModule.FileName)
                     {
                         return false;
                     }
@@ -164,7 +167,7 @@ namespace dcjhelper
             while (true)
             {
                 Thread.Sleep(60 * 1000);
-                lock (localmd5Change)
+                lock (localmd5ChangeLock)
                 {
                     lock(isMD5Loadde)
                     {
@@ -192,11 +195,17 @@ namespace dcjhelper
             while (true)
             {
                 Socket shandSocket = securitySocket.Accept();
-                int send = shandSocket.Receive(buff);
-                string data = Encoding.UTF8.GetString(buff, 0, send);
-                SendCrossdomain(shandSocket);
-                Console.WriteLine("发送安全文件{0}！", shandSocket.RemoteEndPoint.ToString());
-                OutputDebugLog("发送安全文件");
+                try
+                {
+                    int send = shandSocket.Receive(buff);
+                    string data = Encoding.UTF8.GetString(buff, 0, send);
+                    SendCrossdomain(shandSocket);
+                    Console.WriteLine("发送安全文件{0}！", shandSocket.RemoteEndPoint.ToString());
+                    OutputDebugLog("发送安全文件");
+                }
+                catch (Exception e)
+                {
+                }
                 shandSocket.Close();
             }
         }
@@ -222,7 +231,7 @@ namespace dcjhelper
         ///<param name="myClientSocket"></param>
         static void SendCrossdomain(Socket myClientSocket)
         {
-            string sFile = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"*\"/></cross-domain-policy>" + '\0';
+            string sFile = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>" + '\0';
             if (myClientSocket != null)
             {
                 myClientSocket.Send(Encoding.UTF8.GetBytes(sFile));
@@ -247,7 +256,7 @@ namespace dcjhelper
 
 
             //计算器增加
-            lock (runCount)
+            lock (runCountLock)
             {
                 runCount = (int)runCount + 1;
             }
@@ -256,7 +265,7 @@ namespace dcjhelper
             {
                 try
                 {
-                    reCeiveCount = acceptSocket.Receive(resultMsg, headLeng - currentPosition, SocketFlags.None);
+                    reCeiveCount = acceptSocket.Receive(resultMsg, currentPosition, headLeng - currentPosition, SocketFlags.None);
                     currentPosition += reCeiveCount;
                     if (reCeiveCount == 0)
                     {
@@ -265,9 +274,10 @@ namespace dcjhelper
                         break;
                     }
                     
-                    if (headLeng == 4)
+                    if (headLeng == 4 && currentPosition == 4)
                     {
                         headLeng = BitConverter.ToInt32(resultMsg, 0);
+                        Array.Resize(ref resultMsg, Math.Max(resultMsg.Length, headLeng));
                         currentPosition = 0;
                         continue;
                     }
@@ -277,10 +287,10 @@ namespace dcjhelper
                         continue;
                     }
                     
+                    string result = Encoding.UTF8.GetString(resultMsg, 0, headLeng);
                     headLeng = 4;
                     currentPosition = 0;
 
-                    string result = Encoding.UTF8.GetString(resultMsg, 0, reCeiveCount);
                     string[] arr = result.Split(',');
                     if (arr[0] == CMD_GETFILE && arr.Length == 3)
                     {
@@ -292,10 +302,13 @@ namespace dcjhelper
                     {
                         
                         string md5Url = arr[1];
-                        if (serverMD5Map == null)
+                        lock (md5LoadLock)
                         {
-                            updatelisturl = md5Url;
-                            downloadMD5list();
+                            if (serverMD5Map == null)
+                            {
+                                updatelisturl = md5Url;
+                                downloadMD5list();
+                            }
                         }
                     }
                 }
@@ -315,7 +328,7 @@ namespace dcjhelper
                     break;
                 }
             }
-            lock (runCount)
+            lock (runCountLock)
             {
                 runCount = (int)runCount - 1;
                 if ((int)runCount == 0)
@@ -486,10 +499,13 @@ namespace dcjhelper
                 {
 
 
-                    foreach (DictionaryEntry de in localMD5Map)
+                    lock (localMD5Map.SyncRoot)
                     {
-                        w.Write(de.Key as String);
-                        w.Write(de.Value as String);
+                        foreach (DictionaryEntry de in localMD5Map)
+                        {
+                            w.Write(de.Key as String);
+                            w.Write(de.Value as String);
+                        }
                     }
                 }
             }
@@ -505,9 +521,9 @@ namespace dcjhelper
                 }
             }
 
-            if (File.Exists("MD5FILE_NAME.zlib"))
+            if (File.Exists(MD5FILE_NAME + ".zlib"))
             {
-                File.Delete("MD5FILE_NAME.zlib");
+                File.Delete(MD5FILE_NAME + ".zlib");
             }
             //写完在压缩
 
@@ -521,10 +537,13 @@ namespace dcjhelper
             //写一份文本格式，方便编辑
             using (StreamWriter w = new StreamWriter(MD5FILE_NAME + ".txt"))
             {
-                foreach (DictionaryEntry de in localMD5Map)
+                lock (localMD5Map.SyncRoot)
                 {
-                    w.Write(de.Key as String);
-                    w.Write(de.Value as String);
+                    foreach (DictionaryEntry de in localMD5Map)
+                    {
+                        w.Write((de.Key as String) + ",");
+                        w.WriteLine(de.Value as String);
+                    }
                 }
             }
         }
@@ -702,7 +721,7 @@ namespace dcjhelper
                     Program.localMD5Map[path] = serverMD5Value;
                 }
 
-                lock (Program.localmd5Change)
+                lock (Program.localmd5ChangeLock)
                 {
                     Program.localmd5Change = "1";
                 }
@@ -828,7 +847,7 @@ namespace dcjhelper
         /// <param name="strFileName"></param>
         public void DownloadFileAsyn(string cdnurl, string strFileName)
         {
-            if (cdn == null)
+            if (cdn != cdnurl)
             {
                 cdn = cdnurl;
             }
@@ -866,7 +885,7 @@ namespace dcjhelper
                     {
                         File.Delete(url);
                     }
-                    Directory.CreateDirectory(Path.GetDirectoryName(url));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(url)));
                     fs = new FileStream(url, FileMode.Create);
                     fs.Write(e.Result, 0, e.Result.Length);
 

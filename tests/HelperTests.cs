@@ -245,6 +245,10 @@ namespace dcjhelper.Tests
         public void PolicyPort_AnswersAnyRequestWithCrossDomainXmlAndCloses()
         {
             using var helper = new Helper();
+            using (var reset = new Client(8585))
+            {
+                reset.Socket.LingerState = new LingerOption(true, 0);
+            }
             using var client = new Client(8585);
             client.Socket.Send(Encoding.UTF8.GetBytes("<policy-file-request/>\0"));
 
@@ -257,7 +261,7 @@ namespace dcjhelper.Tests
             }
             string policy = Encoding.UTF8.GetString(received.ToArray());
             Assert.StartsWith("<?xml version=\"1.0\"?><cross-domain-policy>", policy);
-            Assert.Contains("<allow-access-from domain=\"*\" to-ports=\"*\"/>", policy);
+            Assert.Contains("<allow-access-from domain=\"*\" to-ports=\"8484\"/>", policy);
             Assert.EndsWith("</cross-domain-policy>\0", policy);
         }
 
@@ -297,8 +301,8 @@ namespace dcjhelper.Tests
         public void GetFile_DownloadsMissingAndStaleFilesOnceSavesThemAndRecordsTheirMd5()
         {
             using var cdn = new Cdn();
-            cdn.Files["updatelist.dat"] = Md5List("res/new.txt", "n1", "res/ui/c.txt", "c2");
-            cdn.Files["res/new.txt"] = Encoding.UTF8.GetBytes("new file");
+            cdn.Files["updatelist.dat"] = Md5List("new.txt", "n1", "res/ui/c.txt", "c2");
+            cdn.Files["new.txt"] = Encoding.UTF8.GetBytes("new file");
             cdn.Files["res/UI/c.txt"] = Encoding.UTF8.GetBytes("fresh");
             using var helper = new Helper(dir =>
             {
@@ -309,16 +313,16 @@ namespace dcjhelper.Tests
             client.InitMd5(cdn);
 
             // The helper answers before it saves the file and its MD5: the second request waits for that.
-            Assert.Equal(("res/new.txt", "new file"), client.GetFile("res/new.txt", cdn));
-            helper.WaitForOutput("创建文件成功res/new.txt");
-            Assert.Equal(("res/new.txt", "new file"), client.GetFile("res/new.txt", cdn));
+            Assert.Equal(("new.txt", "new file"), client.GetFile("new.txt", cdn));
+            helper.WaitForOutput("创建文件成功new.txt");
+            Assert.Equal(("new.txt", "new file"), client.GetFile("new.txt", cdn));
             Assert.Equal(("res/UI/c.txt", "fresh"), client.GetFile("res/UI/c.txt", cdn));
             helper.WaitForOutput("创建文件成功res/UI/c.txt");
             Assert.Equal(("res/UI/c.txt", "fresh"), client.GetFile("res/UI/c.txt", cdn));
 
-            Assert.Equal(1, cdn.HitsOf("res/new.txt"));
+            Assert.Equal(1, cdn.HitsOf("new.txt"));
             Assert.Equal(1, cdn.HitsOf("res/UI/c.txt"));
-            Assert.Equal("new file", File.ReadAllText(helper.PathOf("res/new.txt")));
+            Assert.Equal("new file", File.ReadAllText(helper.PathOf("new.txt")));
             Assert.Equal("fresh", File.ReadAllText(helper.PathOf("res/UI/c.txt")));
         }
 
@@ -349,6 +353,17 @@ namespace dcjhelper.Tests
 
             Assert.Equal(("../outside.txt", "<refused>"), client.GetFile("../outside.txt", cdn));
             Assert.Equal(0, cdn.HitsOf("outside.txt"));
+            // A request that arrives in pieces, with a body longer than 1024 bytes.
+            string longPath = "../" + new string('a', 1100);
+            byte[] body = Encoding.UTF8.GetBytes("getfile," + longPath + "," + cdn.Url);
+            byte[] frame = [.. BitConverter.GetBytes(body.Length), .. body];
+            client.Socket.NoDelay = true;
+            foreach (var (from, to) in new[] { (0, 2), (2, 10), (10, frame.Length) })
+            {
+                client.Socket.Send(frame, from, to - from, SocketFlags.None);
+                Thread.Sleep(200);
+            }
+            Assert.Equal((longPath, "<refused>"), client.Reply());
             client.Send("getfile,too,many,parts");
             Assert.Equal(("res/none.txt", "<refused>"), client.GetFile("res/none.txt", cdn));
             Assert.Equal(1, cdn.HitsOf("res/none.txt"));
@@ -374,7 +389,7 @@ namespace dcjhelper.Tests
             }
             Thread.Sleep(500);
             Assert.Equal(Unzip(Md5List("res/ui/c.txt", "c2")), Unzip(File.ReadAllBytes(helper.PathOf("updatelist.dat"))));
-            Assert.Equal("res/ui/c.txtc2", File.ReadAllText(text));
+            Assert.Equal("res/ui/c.txt,c2" + Environment.NewLine, File.ReadAllText(text));
         }
 
         [Fact]
