@@ -33,11 +33,11 @@ namespace dcjhelper
         /// <summary>
         /// 监听端口号
         /// </summary>
-        static int myProt = 8484;
+        static int myPort = 8484;
         /// <summary>
         /// 安全策略监听端口
         /// </summary>
-        static int securityProt = 8585;
+        static int securityPort = 8585;
 
         /// <summary>
         /// 本地md5保存
@@ -66,7 +66,7 @@ namespace dcjhelper
         /// <summary>
         /// md5是否加载完成
         /// </summary>
-        static object isMD5Loadde = false;
+        static object isMD5Loaded = false;
         static object md5LoadLock = new object();
 
         static System.Timers.Timer checkExitTime = new System.Timers.Timer(15000);
@@ -96,7 +96,7 @@ namespace dcjhelper
             try
             {
                 serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                serverSocket.Bind(new IPEndPoint(serverip, myProt));
+                serverSocket.Bind(new IPEndPoint(serverip, myPort));
                 serverSocket.Listen(255);
             } 
             catch(Exception e)
@@ -113,10 +113,10 @@ namespace dcjhelper
             OutputDebugLog("启动等待监听");
 
             securitySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            securitySocket.Bind(new IPEndPoint(serverip, securityProt));
+            securitySocket.Bind(new IPEndPoint(serverip, securityPort));
             securitySocket.Listen(10);
-            System.Threading.Thread shandThread = new System.Threading.Thread(new System.Threading.ThreadStart(ListenSecurityConnect));
-            shandThread.Start();
+            System.Threading.Thread securityThread = new System.Threading.Thread(new System.Threading.ThreadStart(ListenSecurityConnect));
+            securityThread.Start();
             OutputDebugLog("启动安全策略监听");
 
             System.Threading.Thread saveMD5tickThread = new System.Threading.Thread(new System.Threading.ThreadStart(tickSaveMD5list));
@@ -169,9 +169,9 @@ namespace dcjhelper
                 Thread.Sleep(60 * 1000);
                 lock (localmd5ChangeLock)
                 {
-                    lock(isMD5Loadde)
+                    lock(isMD5Loaded)
                     {
-                        if(!(bool)isMD5Loadde)
+                        if(!(bool)isMD5Loaded)
                         {
                             continue;
                         }
@@ -194,19 +194,19 @@ namespace dcjhelper
             byte[] buff = new byte[1024];
             while (true)
             {
-                Socket shandSocket = securitySocket.Accept();
+                Socket securityClientSocket = securitySocket.Accept();
                 try
                 {
-                    int send = shandSocket.Receive(buff);
+                    int send = securityClientSocket.Receive(buff);
                     string data = Encoding.UTF8.GetString(buff, 0, send);
-                    SendCrossdomain(shandSocket);
-                    Console.WriteLine("发送安全文件{0}！", shandSocket.RemoteEndPoint.ToString());
+                    SendCrossdomain(securityClientSocket);
+                    Console.WriteLine("发送安全文件{0}！", securityClientSocket.RemoteEndPoint.ToString());
                     OutputDebugLog("发送安全文件");
                 }
                 catch (Exception e)
                 {
                 }
-                shandSocket.Close();
+                securityClientSocket.Close();
             }
         }
 
@@ -231,7 +231,7 @@ namespace dcjhelper
         ///<param name="myClientSocket"></param>
         static void SendCrossdomain(Socket myClientSocket)
         {
-            string sFile = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myProt + "\"/></cross-domain-policy>" + '\0';
+            string sFile = "<?xml version=\"1.0\"?><cross-domain-policy><site-control permitted-cross-domain-policies=\"all\"/><allow-access-from domain=\"*\" to-ports=\"" + myPort + "\"/></cross-domain-policy>" + '\0';
             if (myClientSocket != null)
             {
                 myClientSocket.Send(Encoding.UTF8.GetBytes(sFile));
@@ -252,7 +252,7 @@ namespace dcjhelper
             //读取包头长度
             int headLeng = 4;
             int currentPosition = 0;
-            int reCeiveCount;
+            int receiveCount;
 
 
             //计算器增加
@@ -265,9 +265,9 @@ namespace dcjhelper
             {
                 try
                 {
-                    reCeiveCount = acceptSocket.Receive(resultMsg, currentPosition, headLeng - currentPosition, SocketFlags.None);
-                    currentPosition += reCeiveCount;
-                    if (reCeiveCount == 0)
+                    receiveCount = acceptSocket.Receive(resultMsg, currentPosition, headLeng - currentPosition, SocketFlags.None);
+                    currentPosition += receiveCount;
+                    if (receiveCount == 0)
                     {
                         Console.WriteLine("客户端{0}断开连接", acceptSocket.RemoteEndPoint.ToString());
                         OutputDebugLog("客户端断开连接");
@@ -399,9 +399,9 @@ namespace dcjhelper
                 }
                 files.Close();
             }
-            lock (isMD5Loadde)
+            lock (isMD5Loaded)
             {
-                isMD5Loadde = true;
+                isMD5Loaded = true;
             }
             Console.WriteLine("加载md5list列表完成.");
             OutputDebugLog("加载md5list列表完成.");
@@ -436,8 +436,8 @@ namespace dcjhelper
         /// <param name="table"></param>
         static void loadmd5List(string inFile, Hashtable table)
         {
-            FileStream _FileStream = System.IO.File.Open(inFile, FileMode.Open, FileAccess.Read);
-            ZInputStream ZIn = new ZInputStream(_FileStream);
+            FileStream inFileStream = System.IO.File.Open(inFile, FileMode.Open, FileAccess.Read);
+            ZInputStream ZIn = new ZInputStream(inFileStream);
 
             loadmd5List(ZIn, table);
             ZIn.Close();
@@ -570,21 +570,21 @@ namespace dcjhelper
         static void compressFile(string inFile, string outFile)
         {
            
-            FileStream _FileStream = new FileStream(outFile, FileMode.Create);
-            ZOutputStream outZStream = new ZOutputStream(_FileStream, zlibConst.Z_DEFAULT_COMPRESSION);//压缩率
+            FileStream outFileStream = new FileStream(outFile, FileMode.Create);
+            ZOutputStream outZStream = new ZOutputStream(outFileStream, zlibConst.Z_DEFAULT_COMPRESSION);//压缩率
 
-            FileStream _FileStream2 = new FileStream(inFile, FileMode.Open);
+            FileStream inFileStream = new FileStream(inFile, FileMode.Open);
          
             try
             {
-                CopyStream(_FileStream2, outZStream);
+                CopyStream(inFileStream, outZStream);
             }
             finally
             {
                 outZStream.Close();
-                _FileStream.Close();
+                outFileStream.Close();
                
-                _FileStream2.Close();
+                inFileStream.Close();
             }
         }
         static object logLock = new object();
@@ -642,7 +642,7 @@ namespace dcjhelper
            
             if (!File.Exists(path) || checkDownload(path))
             {
-                DownloadFileAsyn(url, path);
+                DownloadFileAsync(url, path);
                 return;
             }
 
@@ -654,9 +654,9 @@ namespace dcjhelper
             }
             else
             {
-                byte[] data2 = new byte[1];
-                data2[0] = 0xff;
-                SendData(data2,path);
+                byte[] failData = new byte[1];
+                failData[0] = 0xff;
+                SendData(failData,path);
             }
 
         }
@@ -832,7 +832,7 @@ namespace dcjhelper
 
                 return client.DownloadData(file);
             }
-            catch (WebException bytes)
+            catch (WebException)
             {
                 Console.WriteLine("下载文件失败" + file);
                 Program.OutputDebugLog("下载文件失败" + file);
@@ -845,7 +845,7 @@ namespace dcjhelper
         /// </summary>
         /// <param name="cdnurl"></param>
         /// <param name="strFileName"></param>
-        public void DownloadFileAsyn(string cdnurl, string strFileName)
+        public void DownloadFileAsync(string cdnurl, string strFileName)
         {
             if (cdn != cdnurl)
             {
@@ -911,9 +911,9 @@ namespace dcjhelper
             else
             {
                 url = (url as String).Replace(cdn, "");
-                byte[] data2 = new byte[1];
-                data2[0] = 0xff;
-                SendData(data2,url);
+                byte[] failData = new byte[1];
+                failData[0] = 0xff;
+                SendData(failData,url);
                 Console.WriteLine("{0}下载文件失败{1}", myClientSocket.RemoteEndPoint.ToString(), url);
                 Program.OutputDebugLog("下载文件失败" + url);
             }
@@ -924,7 +924,7 @@ namespace dcjhelper
         /// </summary>
         /// <param name="path">文件路径</param>
         /// <param name="data">文件数据</param>
-        private void AsnySaveFile(string path, byte[] data)
+        private void AsyncSaveFile(string path, byte[] data)
         {
 
             FileStream fs = new FileStream(path, FileMode.Append, FileAccess.Write);// 创建写入文件 
