@@ -197,8 +197,7 @@ namespace dcjhelper
                 Socket securityClientSocket = securitySocket.Accept();
                 try
                 {
-                    int send = securityClientSocket.Receive(buff);
-                    string data = Encoding.UTF8.GetString(buff, 0, send);
+                    securityClientSocket.Receive(buff);
                     SendCrossdomain(securityClientSocket);
                     Console.WriteLine("发送安全文件{0}！", securityClientSocket.RemoteEndPoint.ToString());
                     OutputDebugLog("发送安全文件");
@@ -300,13 +299,11 @@ namespace dcjhelper
                     }
                     else if (arr[0] == CMD_INITMD5 && arr.Length == 2)
                     {
-                        
-                        string md5Url = arr[1];
                         lock (md5LoadLock)
                         {
                             if (serverMD5Map == null)
                             {
-                                updatelisturl = md5Url;
+                                updatelisturl = arr[1];
                                 downloadMD5list();
                             }
                         }
@@ -453,10 +450,9 @@ namespace dcjhelper
         {
             table.Clear();
             int len = 0;
-            int i = -1;
             MemoryStream ms = new MemoryStream();
             int curtime = timeGetTime();
-            while (i != (len = inZStream.Read()))
+            while ((len = inZStream.Read()) != -1)
             {
                 ms.WriteByte((byte)len);
             }
@@ -553,7 +549,7 @@ namespace dcjhelper
         {
             byte[] buffer = new byte[2000];
             int len;
-            while ((len = input.Read(buffer, 0, 2000)) > 0)
+            while ((len = input.Read(buffer, 0, buffer.Length)) > 0)
             {
                 output.Write(buffer, 0, len);
             }
@@ -684,7 +680,7 @@ namespace dcjhelper
         private bool checkDownload(string path)
         {
             string key = path.ToLower();
-            if (Program.localMD5Map == null|| Program.localMD5Map == null)
+            if (Program.serverMD5Map == null || Program.localMD5Map == null)
             {
                 return false;
             }
@@ -871,7 +867,7 @@ namespace dcjhelper
             {
                 Console.WriteLine("{0}下载文件成功{1}", myClientSocket.RemoteEndPoint.ToString(), url);
                 Program.OutputDebugLog("下载文件成功" + url);
-                url = (url as String).Replace(cdn,"");
+                url = url.Replace(cdn,"");
                 SendData(e.Result, url);
 
                 FileStream fs = null;
@@ -910,7 +906,7 @@ namespace dcjhelper
             }
             else
             {
-                url = (url as String).Replace(cdn, "");
+                url = url.Replace(cdn, "");
                 byte[] failData = new byte[1];
                 failData[0] = 0xff;
                 SendData(failData,url);
